@@ -187,6 +187,8 @@ public class Board : Canvas
 
 	public TextBlock Text(string text, double x, double y, Look.TextStyle style, Color color)
 		=> Add(Look.Label(text, style, color), x, y);
+
+	public TextBlock Text(string text, double x, double y, Look.TextStyle style) => Text(text, x, y, style, Look.Text);
 }
 
 /// A rounded white panel holding a board of controls, with an optional title.

@@ -412,7 +412,7 @@ namespace Vwp19Control
             if (OutputNamesChanged != null) OutputNamesChanged(this, EventArgs.Empty);
         }
 
-        public bool Send(string command, Action<CommandResult> after)
+        public bool Send(string command, Action<CommandResult>? after = null)
         {
             if (!Device.IsConnected)
             {
@@ -452,7 +452,7 @@ namespace Vwp19Control
         }
 
         // Send a list in order, stopping at the first failure.
-        public bool SendAll(System.Collections.Generic.IList<string> commands, Action<bool> after)
+        public bool SendAll(System.Collections.Generic.IList<string> commands, Action<bool>? after = null)
         {
             // An empty list counts as success, but after is not called.
             if (commands.Count == 0) return true;

@@ -15,7 +15,7 @@ public abstract class Page : UserControl
     /// </summary>
     protected double NextY = 64;
 
-    protected Page(MainForm app, string title, string? subtitle)
+    protected Page(MainForm app, string title, string? subtitle = null)
     {
         App = app;
         Background = Look.Brush(Look.Page);

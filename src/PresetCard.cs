@@ -18,7 +18,7 @@ public sealed class PresetCard : Card
     public Action<int>? Recalled;
 
     public PresetCard(MainForm app, string title, string key,
-        Func<int, string> save, Func<int, string> load, string? loadHint)
+        Func<int, string> save, Func<int, string> load, string? loadHint = null)
         : base(title)
     {
         this.app = app;

@@ -66,11 +66,11 @@ internal static class SelfCheck
 				form.ShowPage(i);
 				await Task.Delay(500);
 				Save(form, Path.Combine(folder, $"page{i + 1}.png"));
-				form.ScrollPage(i, down: true);
+				form.ScrollPage(i, toEnd: true);
 				await Task.Delay(400);
 				Save(form, Path.Combine(folder, $"page{i + 1}-end.png"));
 				// Scrolled back so the page starts at its top when shown again.
-				form.ScrollPage(i, down: false);
+				form.ScrollPage(i, toEnd: false);
 			}
 			form.ShowPage(page);
 		}

@@ -47,7 +47,7 @@ public class Tile : Painted
 	/// the rest are white; without one, every cell follows the tile's selection.
 	/// </summary>
 	public static void DrawGrid(DrawingContext g, Rect r, int cols, int rows, bool selected,
-		bool[] highlight)
+		bool[]? highlight = null)
 	{
 		// cols and rows must be positive. A highlight is read row by row and needs at least cols
 		// times rows entries.
