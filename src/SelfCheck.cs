@@ -145,7 +145,7 @@ internal static class SelfCheck
 			// Preset 8 keeps its own arrangement, and recalling it must be quiet.
 			wall.ChooseLayout(Api.FindWallLayout(3, 3));
 			await Task.Delay(1500);
-			ed.Windows[4].X = 655;           // the window is nudged, on screen only
+			ed.Windows[4].X = 656;           // the window is nudged, on screen only
 			wall.RememberPreset(8);
 			wall.ApplyCustom(9, 1);          // and the unit is left showing something else
 			await Task.Delay(8000);
@@ -156,16 +156,16 @@ internal static class SelfCheck
 			var shown = ed.Windows[4];
 			check(ed.Canvas.GridCols == 3 && ed.Canvas.GridRows == 3,
 				$"recalling preset 8 shows its 3x3 layout (is {ed.Canvas.GridCols}x{ed.Canvas.GridRows})");
-			// X must be the nudged 655, not the grid position, which proves the preset kept its
-			// own arrangement.
-			check(shown.X == 655 && shown.W == sw / 3,
+			// X must be the nudged 656 (an even X, as the editor keeps), not the grid position, which
+			// proves the preset kept its own arrangement.
+			check(shown.X == 656 && shown.W == sw / 3,
 				$"recalling preset 8 shows its window 5 (x {shown.X}, width {shown.W})");
 			check(sent == sentBefore,
 				$"showing a recalled preset sends nothing ({sent - sentBefore} lines)");
 			// Without a stored note, recalling a preset leaves the editor as it was.
 			form.Settings.Set("WallPresetState7", "");
 			wall.ShowPreset(7);
-			check(ed.Windows[4].X == 655, $"a preset the app has no note of leaves the editor as it was");
+			check(ed.Windows[4].X == 656, $"a preset the app has no note of leaves the editor as it was");
 			check(sent >= 30, $"commands went out to the unit ({sent} lines)");
 			// The screenshot goes next to the result file, or into the working folder when no
 			// folder can be taken from the path.
