@@ -56,7 +56,7 @@ public abstract class Painted : Control
 	protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
 	{
 		base.OnPropertyChanged(change);
-		if (change.Property == IsEnabledProperty || change.Property == IsFocusedProperty)
+		if (change.Property == IsEnabledProperty || change.Property == IsFocusedProperty || change.Property == IsKeyboardFocusWithinProperty)
 			InvalidateVisual();
 	}
 

@@ -19,6 +19,9 @@ public class PillButton : Painted
 		Width = width;
 		Height = 32;
 		Focusable = true;
+		// Render draws the focus ring, so the theme's adorner is not wanted. It also stays behind
+		// when the button is disabled while focused, and adding it again throws.
+		FocusAdorner = null;
 	}
 
 	public ButtonKind Kind { get { return kind; } set { kind = value; InvalidateVisual(); } }
@@ -52,7 +55,7 @@ public class PillButton : Painted
 		// fill.
 		if (IsFocused && IsKeyboardFocusWithin)
 			g.DrawRectangle(null, new Pen(Look.Brush(Look.Text), 1)
-				{ DashStyle = DashStyle.Dot }, Area.Deflate(3.5), 4, 4);
+				{ DashStyle = DashStyle.Dot, LineCap = PenLineCap.Square }, Area.Deflate(3.5), 4, 4);
 		Look.DrawCentered(g, Text, Look.Bold, ink, Area);
 	}
 
