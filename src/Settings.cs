@@ -18,7 +18,7 @@ namespace Vwp19Control
             // Stored under the OS configuration location:
             //   Windows    %APPDATA%\CALVODEX\VWP19 Control
             //   Linux/macOS    ~/.config/CALVODEX/VWP19 Control
-            string root = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string root = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
             string dir = Path.Combine(root, "CALVODEX", "VWP19 Control");
             path = Path.Combine(dir, "settings.ini");
 

@@ -77,13 +77,11 @@ public sealed class MockUnit : IDisposable
     public static Process StartProgram(params string[] args)
     {
         string home = NewFolder();
-        // The config folder must exist, or the program is given no ApplicationData folder.
-        Directory.CreateDirectory(Path.Combine(home, ".config"));
         var start = new ProcessStartInfo("xvfb-run") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (string arg in new[] { "-a", "-s", "-screen 0 1400x1000x24", "dotnet", Built("src", "Vwp19Control") }.Concat(args))
             start.ArgumentList.Add(arg);
         start.Environment["HOME"] = home;
-        start.Environment["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
+        start.Environment.Remove("XDG_CONFIG_HOME");
         var program = Process.Start(start)!;
         program.OutputDataReceived += (_, _) => { };
         program.ErrorDataReceived += (_, _) => { };

@@ -104,4 +104,21 @@ public class RulesTests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", was);
         }
     }
+
+    [Fact]
+    public void TheSettingsFileIsWrittenUnderAConfigFolderThatDidNotExist()
+    {
+        string config = Path.Combine(MockUnit.NewFolder(), ".config");
+        string? was = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        try
+        {
+            new Settings().Set("OutputName3", "Lobby");
+            Assert.Equal(new[] { "OutputName3=Lobby" }, File.ReadAllLines(Path.Combine(config, "CALVODEX", "VWP19 Control", "settings.ini")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", was);
+        }
+    }
 }
