@@ -370,7 +370,7 @@ internal static class FullTest
         await Snap("wall-custom-5x1");
 
         // A custom size the unit already has is the same thing as choosing that tile, so it is sent
-        // as a plain layout command and nothing else.
+        // as a plain layout command, and its windows follow once the unit has settled.
         await Do(() => tiles[^1].RaiseClick());
         await Answer("Apply", d => { var b = All<NumberBox>(d).ToList(); b[0].Value = 2; b[1].Value = 2; });
         await Do(() => { }, 400);
@@ -520,8 +520,9 @@ internal static class FullTest
 
         // ---------------------------------------------------------------- Video Wall: routing
         Section("Video Wall: output routing (on 3x3)");
-        // FindWallLayout returns the tile index for a given column and row count.
-        Same("layout 3x3", await Do(() => tiles[Api.FindWallLayout(3, 3)].RaiseClick(), 200), "SET WAL LAY 3X3");
+        // FindWallLayout returns the tile index for a given column and row count. Its nine windows
+        // follow once the unit has settled: ResThenWall's lines after the resolution.
+        Same("layout 3x3", await Do(() => tiles[Api.FindWallLayout(3, 3)].RaiseClick(), 3500), ResThenWall("", sw, sh)[1..]);
         await Snap("route-before");
 
         Card routing = All<Card>(wall).First(c => All<PillButton>(c).Any(b => b.Text == "Apply routing"));
@@ -734,7 +735,7 @@ internal static class FullTest
         // put the app back on video wall windows
         form.ShowPage(0);
         await Task.Delay(300);
-        Same("back to Video Wall, layout 3x3", await Do(() => tiles[Api.FindWallLayout(3, 3)].RaiseClick(), 200), "SET WAL LAY 3X3");
+        Same("back to Video Wall, layout 3x3", await Do(() => tiles[Api.FindWallLayout(3, 3)].RaiseClick(), 3500), ResThenWall("", sw, sh)[1..]);
         await Snap("wall-again-3x3");
 
         // ---------------------------------------------------------------- Output panel

@@ -492,11 +492,11 @@ namespace Vwp19Control
 
         private void FlashConnection()
         {
-            var was = hostBox.Background;
             hostBox.Background = Look.Brush(Color.FromRgb(255, 226, 226));
             var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(900) };
-            // The timer stops after its first tick, so the highlight clears once after 900 ms.
-            t.Tick += delegate { hostBox.Background = was; t.Stop(); };
+            // The timer stops after its first tick, so the highlight clears once after 900 ms. It
+            // clears back to the theme's colour, so a second flash cannot keep the red.
+            t.Tick += delegate { hostBox.ClearValue(TextBox.BackgroundProperty); t.Stop(); };
             t.Start();
         }
 

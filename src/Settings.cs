@@ -12,6 +12,8 @@ namespace Vwp19Control
         /// Key lookup ignores case.
         /// </summary>
         private readonly Dictionary<string, string> values = new(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Set when the file is there but could not be read: it is then never rewritten.</summary>
+        private bool unread;
 
         public Settings()
         {
@@ -36,7 +38,7 @@ namespace Vwp19Control
                     if (eq > 0) values[line.Substring(0, eq).Trim()] = line.Substring(eq + 1);
                 }
             }
-            catch { }
+            catch { unread = true; }
         }
 
         private void MoveFromOldFolder(string root, string dir)
@@ -69,12 +71,14 @@ namespace Vwp19Control
         {
             // Line breaks are replaced so a value cannot split into extra lines on reload.
             values[key] = (value ?? "").Replace("\r", " ").Replace("\n", " ");
-            // Every Set rewrites the whole file.
+            // Every Set rewrites the whole file, unless it could not be read.
             Save();
         }
 
         private void Save()
         {
+            // Writing would replace every stored value with this run's few.
+            if (unread) return;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);

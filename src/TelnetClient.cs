@@ -65,7 +65,8 @@ namespace Vwp19Control
                 throw new TimeoutException("No answer from " + host + ":" + port + ".");
             }
             // Throws if the connect attempt finished with an error rather than timing out.
-            c.EndConnect(ar);
+            try { c.EndConnect(ar); }
+            catch { c.Close(); throw; }
             var s = c.GetStream();
             lock (sync)
             {

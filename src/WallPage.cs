@@ -88,6 +88,8 @@ public sealed class WallPage : Page
 			App.Settings.Set("WallLayout", i.ToString());
 			ShowLayout();
 			FitToLayout();
+			// Held by the LayoutChanged call above, so it goes out once the unit has settled.
+			editor.SendAllWindows();
 		});
 	}
 
