@@ -49,7 +49,7 @@ public sealed class ConsolePage : Page
                 Child = logScroll }, 18, 48);
             input = card.Add(Look.Box("", 400), 18, 348);
             input.FontFamily = Look.MonoFamily;
-            input.MaxLength = 128;
+            input.MaxLength = Api.MaxLineLength;
             // A tunnelling handler sees Enter, Up and Down before the TextBox's own key handling
             // does.
             input.AddHandler(InputElement.KeyDownEvent, InputKeyDown, RoutingStrategies.Tunnel);

@@ -56,7 +56,7 @@ public static class Dialogs
 		message.TextWrapping = TextWrapping.Wrap;
 		message.Width = 372;
 		body.Add(message, 16, 16);
-		var w = Frame("BG-UHD-VWP19 Control", 404, height, body);
+		var w = Frame(AppInfo.Title, 404, height, body);
 		var yes = new PillButton(ok, danger ? ButtonKind.Danger : ButtonKind.Primary, 110);
 		var no = new PillButton(cancel, ButtonKind.Soft, 110);
 		yes.Click += (_, _) => w.Close(true);
@@ -121,12 +121,12 @@ public static class Dialogs
 			// The product must not exceed the 9 outputs. 3 x 3 uses all 9; 4 x 3 needs 12, so
 			// Apply is disabled.
 			var n = c * r;
-			var fits = n <= 9;
+			var fits = n <= Api.Outputs;
 			ok.IsEnabled = fits;
 			note.Foreground = Look.Brush(fits ? Look.Muted : Look.Bad);
 			note.Text = fits
-				? $"{c} x {r} uses {n} of the {9} outputs."
-				: $"{c} x {r} needs {n} displays; the unit has {9} outputs.";
+				? $"{c} x {r} uses {n} of the {Api.Outputs} outputs."
+				: $"{c} x {r} needs {n} displays; the unit has {Api.Outputs} outputs.";
 		};
 		cols.ValueChanged += (_, _) => check();
 		rows.ValueChanged += (_, _) => check();
@@ -177,7 +177,7 @@ public static class Dialogs
 			// Emptying the list clears the selection, which turns Connect off through
 			// SelectionChanged.
 			list.ItemsSource = new string[0];
-			status.Text = $"Searching the local network (UDP {5002})...";
+			status.Text = $"Searching the local network (UDP {Discovery.Port})...";
 			// The search runs on a pool thread so the dialog stays responsive. Results return
 			// through the dispatcher because controls may only be touched on the UI thread.
 			ThreadPool.QueueUserWorkItem(_ =>
@@ -188,7 +188,7 @@ public static class Dialogs
 					found = result;
 					var lines = new List<string>();
 					foreach (var d in found)
-						lines.Add($"BG-UHD-VWP19     {d.Ip}     {d.Mac}     {(d.Dhcp ? "DHCP" : "Static")}");
+						lines.Add($"{AppInfo.Model}     {d.Ip}     {d.Mac}     {(d.Dhcp ? "DHCP" : "Static")}");
 					list.ItemsSource = lines;
 					status.Text = found.Count == 0
 						? "No units answered. Check the unit is on this network segment, or type its IP address instead."

@@ -61,7 +61,7 @@ namespace Vwp19Control
 
         public MainForm()
         {
-            Title = "BG-UHD-VWP19 Control";
+            Title = AppInfo.Title;
             Width = 1380;
             Height = 900;
             MinWidth = 1180;
@@ -118,7 +118,7 @@ namespace Vwp19Control
             Device.LineReceived += line =>
             {
                 // A line containing "[Failed]" in any letter case is logged as an error.
-                Ui(() => console.Append(line.IndexOf("[Failed]", StringComparison.OrdinalIgnoreCase) >= 0 ? LogKind.Error : LogKind.Received, line));
+                Ui(() => console.Append(line.IndexOf(Api.FailedToken, StringComparison.OrdinalIgnoreCase) >= 0 ? LogKind.Error : LogKind.Received, line));
             };
             // The text is empty when nothing is pending.
             Device.PendingChanged += n => Ui(() => busyText.Text = n > 0 ? "Waiting for device (" + n + ")" : "");
@@ -141,9 +141,9 @@ namespace Vwp19Control
                 if (stream != null) bar.Add(new Image { Source = new Bitmap(stream), Width = 170, Height = 52, Stretch = Stretch.Uniform }, 18, 10);
             }
             catch { }
-            bar.Text("BG-UHD-VWP19", 206, 14, Look.H2, Look.Text);
-            bar.Text("4K UHD Advanced Multi Input Video Wall Processor", 207, 40, Look.Body, Look.Muted);
-            var hint = Look.Label("v3.2.4  ·  Telnet API V3", Look.Small, Look.Muted);
+            bar.Text(AppInfo.Model, 206, 14, Look.H2, Look.Text);
+            bar.Text(AppInfo.Tagline, 207, 40, Look.Body, Look.Muted);
+            var hint = Look.Label("v" + AppInfo.Version + "  ·  Telnet API V3", Look.Small, Look.Muted);
             hint.HorizontalAlignment = HorizontalAlignment.Right;
             hint.VerticalAlignment = VerticalAlignment.Center;
             hint.Margin = new Thickness(0, 0, 22, 0);
@@ -280,7 +280,7 @@ namespace Vwp19Control
             if (connecting) return;
 
             string host = (hostBox.Text ?? "").Trim();
-            int port = 23;
+            int port = Api.TelnetPort;
             int c = host.LastIndexOf(':');
             if (c > 0)
             {

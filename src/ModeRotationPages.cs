@@ -77,8 +77,7 @@ public sealed class RotationFixedPage : Page
     public RotationFixedPage(MainForm app) : base(app, "Rotation Fixed",
         "Ready-made layouts that rotate all six outputs by 90°. Pick one, then assign the outputs.")
     {
-        Body.Text("Rotation is supported with a source up to 1080p. With a 4K source some displays show the unit's own message or go blank.",
-            25, 66, Look.Small, Look.Warn);
+        Body.Text(Api.RotationNote, 25, 66, Look.Small, Look.Warn);
         NextY = 96;
 
         var layout = AddCard(new Card("Layout"), 236);
@@ -136,14 +135,13 @@ public sealed class RotationAnyPage : Page
     public RotationAnyPage(MainForm app) : base(app, "Rotation Any",
         "Place each of the six rotation windows yourself, at any angle from 0 to 359°.")
     {
-        Body.Text("Rotation is supported with a source up to 1080p. With a 4K source some displays show the unit's own message or go blank.",
-            25, 66, Look.Small, Look.Warn);
+        Body.Text(Api.RotationNote, 25, 66, Look.Small, Look.Warn);
         NextY = 96;
-        var editor = AddCard(new WindowEditor(app, "Rotation windows", 6, true, "RotWin",
+        var editor = AddCard(new WindowEditor(app, "Rotation windows", Api.RotationWindows, true, "RotWin",
             (n, w) => Api.SetRotationWindow(n, w.X, w.Y, w.W, w.H, w.Angle)), 392);
         // Reset reads the source size when it runs, not when the page is built.
-        editor.Reset = () => editor.SetWindows(WindowEditor.Grid(6, 3, 2, App.SourceWidth, App.SourceHeight));
-        editor.Load(WindowEditor.Grid(6, 3, 2, app.SourceWidth, app.SourceHeight));
+        editor.Reset = () => editor.SetWindows(WindowEditor.Grid(Api.RotationWindows, 3, 2, App.SourceWidth, App.SourceHeight));
+        editor.Load(WindowEditor.Grid(Api.RotationWindows, 3, 2, app.SourceWidth, app.SourceHeight));
         editor.Canvas.ShowGrid = false;
         presets = AddCard(new PresetCard(app, "Rotation presets", "RotPreset", Api.SaveRotationPreset, Api.LoadRotationPreset,
             "This takes about 8 seconds."), 104);

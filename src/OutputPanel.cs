@@ -232,7 +232,7 @@ public sealed class OutputPanel : Card
     void ShowOutputNames()
     {
         // Starts at 1 because the "All" chip keeps its label and has no name.
-        for (int o = 1; o <= 9; o++)
+        for (int o = 1; o <= Api.Outputs; o++)
         {
             string name = app.OutputName(o, "");
             outputChips[o].Text = ChipText(o);
@@ -248,7 +248,7 @@ public sealed class OutputPanel : Card
             return;
         }
 
-        string? name = await Dialogs.Input(this, "Rename output " + o, "Name for output " + o + " (leave empty for \"Out " + o + "\"):", app.OutputName(o, ""), 16);
+        string? name = await Dialogs.Input(this, "Rename output " + o, "Name for output " + o + " (leave empty for \"Out " + o + "\"):", app.OutputName(o, ""), MainForm.MaxOutputName);
         // Null means the dialog was cancelled, and the name is left as it was.
         if (name != null) { app.SetOutputName(o, name); }
     }

@@ -45,8 +45,8 @@ public sealed class PresetCard : Card
     {
         // Keeps the current choice across the refill. No selection falls back to the first preset.
         int selected = Math.Max(0, list.SelectedIndex);
-        string[] names = new string[8];
-        for (int n = 1; n <= 8; n++)
+        string[] names = new string[Api.PresetCount];
+        for (int n = 1; n <= Api.PresetCount; n++)
         {
             names[n - 1] = n + "   " + PresetName(n);
         }

@@ -36,7 +36,7 @@ public sealed class App : Application
 {
     public override void Initialize()
     {
-        Name = "BG-UHD-VWP19 Control";
+        Name = AppInfo.Title;
         RequestedThemeVariant = ThemeVariant.Light;
         Styles.Add(new FluentTheme());
         // This is set here so it exists before MainForm is built.

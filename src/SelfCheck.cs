@@ -140,7 +140,7 @@ internal static class SelfCheck
 			check(last.W == sw - sw * 8 / 9, $"9x1 window 9 is one ninth wide (is {last.W})");
 			check(last.H == sh, $"9x1 window 9 is full height (is {last.H})");
 			// Allows 250 ms of timing slack on the 3000 ms rule.
-			check(shortestGap >= 3000 - 250,
+			check(shortestGap >= Api.LayoutSettleMs - 250,
 				$"no window was sent sooner than 3000 ms after a layout change (shortest gap {shortestGap} ms)");
 			// Preset 8 keeps its own arrangement, and recalling it must be quiet.
 			wall.ChooseLayout(Api.FindWallLayout(3, 3));

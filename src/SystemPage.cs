@@ -61,7 +61,7 @@ public sealed class SystemPage : Page
         {
             if (await Dialogs.Confirm(this, "Restore the device to factory defaults?\n\nAll settings and presets on the unit are erased.",
                 "Factory reset", "Cancel", true))
-                App.Send("SET SYS RST", null);
+                App.Send(Api.FactoryReset, null);
         };
 
         // After a Find, the network fields are refilled from the unit and the information text is
@@ -171,7 +171,7 @@ public sealed class SystemPage : Page
     {
         if (note == null && !await Dialogs.Confirm(this, "Reboot the device now?", "Reboot", "Cancel", false))
             return;
-        App.Send("SET SYS RBT", r =>
+        App.Send(Api.Reboot, r =>
         {
             if (r == CommandResult.Ok)
                 App.Status("Rebooting." + (note != null ? " Reconnect using " + note + "." : " Reconnect when the unit is back up."), Look.Warn);
@@ -184,14 +184,14 @@ public sealed class SystemPage : Page
     public override void OnShown()
     {
         var lines = new List<string>();
-        lines.Add("Software version:  3.2.4");
-        lines.Add("Control protocol:  ASCII over telnet, port " + 23 + " (API V3)");
+        lines.Add("Software version:  " + AppInfo.Version);
+        lines.Add("Control protocol:  ASCII over telnet, port " + Api.TelnetPort + " (API V3)");
         lines.Add("Connection:  " + (App.Device.IsConnected ? App.Device.Host + ":" + App.Device.Port : "not connected"));
         var d = App.LastDiscovered;
         if (d != null)
         {
             lines.Add("");
-            lines.Add("Unit:  BG-UHD-VWP19");
+            lines.Add("Unit:  " + AppInfo.Model);
             lines.Add("MAC:  " + d.Mac + "     IP: " + d.Ip + " (" + (d.Dhcp ? "DHCP" : "static") + ")     Mask: " + d.Mask + "     Gateway: " + d.Gateway);
         }
         else

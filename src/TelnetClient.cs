@@ -83,7 +83,7 @@ namespace Vwp19Control
             var t = new Thread(ReadLoop) { IsBackground = true, Name = "VWP19 reader" };
             t.Start(s);
             // Port 23 is the Telnet default, so it is left out of the status text.
-            Raise(ConnectionChanged, true, "Connected to " + host + (port == 23 ? "" : ":" + port));
+            Raise(ConnectionChanged, true, "Connected to " + host + (port == Api.TelnetPort ? "" : ":" + port));
         }
 
         public void Disconnect(string? reason)
@@ -161,8 +161,8 @@ namespace Vwp19Control
                 if (!responses.TryTake(out response, Math.Min(left, 250))) continue;
                 // Success is checked first, so a line that contains both markers counts as
                 // Success. Lines with neither marker are skipped.
-                if (response.IndexOf("[Success]", StringComparison.OrdinalIgnoreCase) >= 0) { reply = response; return CommandResult.Success; }
-                if (response.IndexOf("[Failed]", StringComparison.OrdinalIgnoreCase) >= 0) { reply = response; return CommandResult.Failed; }
+                if (response.IndexOf(Api.SuccessToken, StringComparison.OrdinalIgnoreCase) >= 0) { reply = response; return CommandResult.Success; }
+                if (response.IndexOf(Api.FailedToken, StringComparison.OrdinalIgnoreCase) >= 0) { reply = response; return CommandResult.Failed; }
             }
         }
 

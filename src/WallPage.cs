@@ -46,7 +46,7 @@ public sealed class WallPage : Page
 			l.Add(tiles[i], 12 + i % 7 * 96, 44 + (i / 7) * 92);
 		}
 		AddCard(RoutingCard("Output routing", "Choose which HDMI port each output shows.", 9, 9, "WallRoute", Api.SetWallRoute), RoutingCardHeight(9));
-		editor = AddCard(new WindowEditor(app, "Crop & position", 9, false, "WallWin",
+		editor = AddCard(new WindowEditor(app, "Crop & position", Api.WallWindows, false, "WallWin",
 			(n, w) => Api.SetWallWindow(n, w.X, w.Y, w.W, w.H)), 520);
 		editor.Reset = () => FitToLayout();
 		editor.AddBezelControls(384);
@@ -58,7 +58,7 @@ public sealed class WallPage : Page
 		layout = Math.Max(0, Math.Min(tiles.Length - 1, app.Settings.GetInt("WallLayout", 0)));
 		WallLayout current = Current;
 		// The even grid is used only for windows with no readable saved value.
-		editor.Load(WindowEditor.Grid(9, current.Cols, current.Rows, app.SourceWidth, app.SourceHeight));
+		editor.Load(WindowEditor.Grid(Api.WallWindows, current.Cols, current.Rows, app.SourceWidth, app.SourceHeight));
 		ShowLayout();
 	}
 
@@ -68,7 +68,7 @@ public sealed class WallPage : Page
 		string[] parts = (text ?? "").ToLowerInvariant().Split('x');
 		// cols * rows may not exceed the nine outputs.
 		if (parts.Length == 2 && int.TryParse(parts[0], out int cols) && int.TryParse(parts[1], out int rows)
-			&& cols >= 1 && rows >= 1 && cols * rows <= 9)
+			&& cols >= 1 && rows >= 1 && cols * rows <= Api.Outputs)
 			return Api.CustomWallLayout(cols, rows);
 		return Api.CustomWallLayout(9, 1);
 	}
@@ -134,7 +134,7 @@ public sealed class WallPage : Page
 		editor.LayoutChanged();
 		string[] note = App.Settings.Get("WallPresetState" + n, "").Split('|');
 		string[] size = note.Length == 4 ? note[2].Split('x') : new string[0];
-		Win[] wins = note.Length == 4 ? WindowEditor.ParseWindows(note[3], 9) : null;
+		Win[] wins = note.Length == 4 ? WindowEditor.ParseWindows(note[3], Api.WallWindows) : null;
 		// Every one of the nine windows must parse; any missing part leaves the page unchanged.
 		if (wins == null || Array.IndexOf(wins, null) >= 0 || !int.TryParse(note[0], out int i) || i < 0 || i >= tiles.Length
 			|| size.Length != 2 || !int.TryParse(size[0], out int width) || !int.TryParse(size[1], out int height)
@@ -185,7 +185,7 @@ public sealed class WallPage : Page
 	void FitToLayout()
 	{
 		WallLayout layout = Current;
-		editor.SetWindows(WindowEditor.Grid(9, layout.Cols, layout.Rows, App.SourceWidth, App.SourceHeight));
+		editor.SetWindows(WindowEditor.Grid(Api.WallWindows, layout.Cols, layout.Rows, App.SourceWidth, App.SourceHeight));
 	}
 
 	void ShowLayout()
@@ -197,7 +197,7 @@ public sealed class WallPage : Page
 		// SetVisibleCount clamps this to 1..9.
 		editor.SetVisibleCount(current.Cols * current.Rows);
 		// A custom layout sends all nine windows; a named one sends only the windows it shows.
-		editor.SendAllCount = current.IsCustom ? 9 : 0;
+		editor.SendAllCount = current.IsCustom ? Api.WallWindows : 0;
 	}
 
 	/// <summary>

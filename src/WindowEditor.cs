@@ -159,7 +159,7 @@ public sealed class WindowEditor : Card
 	/// </summary>
 	public void LayoutChanged()
 	{
-		holdUntil = DateTime.UtcNow.AddMilliseconds(3000);
+		holdUntil = DateTime.UtcNow.AddMilliseconds(Api.LayoutSettleMs);
 		// A send queued before this change is dropped, not carried over into the new hold.
 		hold.Stop();
 		held = null;
