@@ -25,7 +25,7 @@ public static class Dialogs
 	/// A sized dialog window holding one board.
 	public static Window Frame(string title, double width, double height, Board body)
 	{
-		var w = new Window
+		return new Window
 		{
 			Title = title,
 			Width = width,
@@ -37,7 +37,6 @@ public static class Dialogs
 			FontSize = 12,
 			Content = body
 		};
-		return w;
 	}
 
 	/// Yes or no.

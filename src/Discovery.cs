@@ -132,7 +132,7 @@ namespace Vwp19Control
         {
             int end = 0;
             while (end < max && d[offset + end] != 0) end++;
-            return System.Text.Encoding.ASCII.GetString(d, offset, end).Trim();
+            return Encoding.ASCII.GetString(d, offset, end).Trim();
         }
     }
 }

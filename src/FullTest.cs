@@ -166,9 +166,8 @@ internal static class FullTest
         await Task.Delay(150);
         fill?.Invoke(dialog);
         await Task.Delay(100);
-        // Despite its name, this holds whichever button the step asked for.
-        PillButton? decline = All<PillButton>(dialog).FirstOrDefault(b => b.Text == button);
-        if (decline == null || !decline.IsEnabled)
+        PillButton? pressed = All<PillButton>(dialog).FirstOrDefault(b => b.Text == button);
+        if (pressed == null || !pressed.IsEnabled)
         {
             Check(false, "the question window has an enabled " + button + " button");
             // Closed here because Dialog() returns any visible non-main window, so a dialog left
@@ -176,9 +175,9 @@ internal static class FullTest
             dialog.Close();
             return false;
         }
-        decline.RaiseClick();
-        // Waits up to 3 s for the dialog to go. A second question that opens right after it, as at
-        // 832 to 834, is found by a fresh Answer call.
+        pressed.RaiseClick();
+        // Waits up to 3 s for the dialog to go. A second question that opens right after it, as
+        // the reboot question after writing network settings, is found by a fresh Answer call.
         for (int i = 0; i < 30 && Dialog() != null; i++)
         {
             await Task.Delay(100);
@@ -261,12 +260,12 @@ internal static class FullTest
     {
         int sw = form.SourceWidth;
         int sh = form.SourceHeight;
-        // Read before any step changes the routing, so 473 can put it back.
+        // Read before any step changes the routing, so the routing step can put it back.
         string routeAtStart = form.Settings.Get("WallRoute", "1,2,3,4,5,6,7,8,9");
         WallPage wall = form.PageOf<WallPage>();
         WindowEditor editor = wall.Editor;
         // Tiles are expected in the same order as Api.WallLayouts. The last tile is the custom
-        // one, and tiles[0] is the 1x1 layout, as 934 relies on.
+        // one, and tiles[0] is the 1x1 layout, as the Finish step relies on.
         List<Tile> tiles = All<Tile>(wall).ToList();
 
         log.Add((hw ? "Real unit " : "Mock unit ") + address + ", source " + sw + " x " + sh + ", "
@@ -312,7 +311,7 @@ internal static class FullTest
             WallLayout l = Api.WallLayouts[i];
             // The lambda captures the loop variable i. This works only because Do runs the action
             // before its first await, while i still holds this iteration's value. The same holds
-            // for k at 717 and 725, and for p at 792.
+            // for k in the picture settings sweep, and for p in the EDID sweep.
             List<string> got = await Do(() => tiles[i].RaiseClick(), 200);
             Same("layout tile " + l.Label, got, "SET WAL LAY " + l.Code);
             Check(tiles[i].Selected && wall.Editor.Canvas.GridCols == l.Cols && wall.Editor.Canvas.GridRows == l.Rows
@@ -389,8 +388,7 @@ internal static class FullTest
         // The grid holds nine entries, but only the first four are used on 2x2.
         Win[] g22 = WindowEditor.Grid(9, 2, 2, sw, sh);
         List<NumberBox> nums = All<NumberBox>(editor).ToList();
-        // The editor's boxes run X, Y, W, H, and on the rotation editor the angle comes at index 4
-        // (see 622).
+        // The editor's boxes run X, Y, W, H, and on the rotation editor the angle comes at index 4.
         NumberBox nx = nums[0];
         NumberBox nw = nums[2];
         CheckBox enable = All<CheckBox>(editor).First();
@@ -442,8 +440,8 @@ internal static class FullTest
 
         ChipOf(editor, "Only window 2").RaiseClick();
         List<string> gotY = await Do(() => { editor.BezelY.Value = by; editor.BezelY.Commit(); });
-        // Window 2's expected position uses both bx and by, because the side bezel from 375 is
-        // still set.
+        // Window 2's expected position uses both bx and by, because the side bezel from the step
+        // before is still set.
         Win e = WindowEditor.GridWithBezel(9, 2, 2, sw, sh, bx, by)[1];
         Same("top/bottom bezel " + by + " px, only window 2", gotY,
              Api.SetWallWindow(2, e.X, e.Y, e.W, e.H));
@@ -482,7 +480,7 @@ internal static class FullTest
               "  the app and the bezel slider follow the new size");
 
         // The combo and its list are read again after the change, since the typed size must appear
-        // in them afterwards (427).
+        // in them afterwards.
         src = All<Combo>(editor).First();
         sizes = src.ItemsSource!.Cast<string>().ToList();
         // The last item opens the "Other..." dialog.
@@ -577,8 +575,8 @@ internal static class FullTest
         {
             Check(sent[^1] == "SET WAL SAV 8", "Save, then Save in the question  ->  SET WAL SAV 8");
         }
-        // The note's first field is the layout index, which 532 also reads. Its fourth field is
-        // the window text, compared at 535.
+        // The note's first field is the layout index, which the real-unit recall also reads. Its
+        // fourth field is the window text, which that recall compares.
         string saved = form.Settings.Get("WallPresetState8", "");
         Check(saved.StartsWith(Api.FindWallLayout(3, 3) + "|", StringComparison.Ordinal),
               "  the app noted the 3x3 layout for preset 8");
@@ -699,8 +697,8 @@ internal static class FullTest
         await Task.Delay(400);
         RotationAnyPage any = form.PageOf<RotationAnyPage>();
         WindowEditor rEditor = All<WindowEditor>(any).First();
-        // Captured before any change, so 635 can restore the windows and 636 can compare against
-        // it.
+        // Captured before any change, so the windows can be restored and compared against it at the
+        // end of this section.
         string anyAtStart = rEditor.WindowsText();
         List<NumberBox> rNums = All<NumberBox>(rEditor).ToList();
         ChipOf(rEditor, "1").RaiseClick();
@@ -865,7 +863,7 @@ internal static class FullTest
 
         // ---------------------------------------------------------------- output names
         Section("Output names");
-        // Kept so 774 can restore it. An empty name falls back to "Out 3" on the chip (776).
+        // Kept so it can be restored below. An empty name falls back to "Out 3" on the chip.
         string outName3 = form.OutputName(3, "");
         ch[9].RaiseClick();
         Check(!Btn(panel, "Rename").IsEnabled, "Rename is off while All is selected");
@@ -995,7 +993,7 @@ internal static class FullTest
         await Task.Delay(300);
         lock (sent)
         {
-            // mark + 1 counts the RBT line sent at 869.
+            // mark + 1 counts the RBT line sent by the Reboot step.
             Check(sent.Count == mark + 1, "Factory reset, then Cancel, sends nothing");
         }
         Btn(sys, "Factory reset").RaiseClick();

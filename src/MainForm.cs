@@ -182,7 +182,7 @@ namespace Vwp19Control
             string[] titles = { "Video Wall", "Rotation Fixed", "Rotation Any", "EDID", "System", "Console" };
             for (int i = 0; i < titles.Length; i++)
             {
-                var b = nav.Add(new NavButton(titles[i]), 16, MaxOutputName + i * 48);
+                var b = nav.Add(new NavButton(titles[i]), 16, 16 + i * 48);
                 int index = i;
                 b.Click += delegate { ShowPage(index); };
                 navButtons.Add(b);
@@ -250,7 +250,7 @@ namespace Vwp19Control
         public T PageOf<T>() where T : Page
         {
             // Returns the first page of type T, or null when there is none.
-            foreach (var p in pages) if (p is T) return (T)p;
+            foreach (var p in pages) if (p is T page) return page;
             return null;
         }
 
@@ -296,13 +296,12 @@ namespace Vwp19Control
             UpdateConnectionUi();
             Status("Connecting to " + host + " ...", Look.Text);
 
-            int p = port;
             ThreadPool.QueueUserWorkItem(delegate
             {
                 string error = null;
                 // Connecting runs on the thread pool so the window stays responsive. An error
                 // message is carried back to the UI thread.
-                try { Device.Connect(host, p, 4000); }
+                try { Device.Connect(host, port, 4000); }
                 catch (Exception ex) { error = ex.Message; }
                 Ui(delegate
                 {
@@ -374,7 +373,7 @@ namespace Vwp19Control
         public void AfterResolutionChange()
         {
             WallPage wall = null;
-            foreach (var p in pages) if (p is WallPage) wall = (WallPage)p;
+            foreach (var p in pages) if (p is WallPage page) wall = page;
             // ResendLayout returns false when there is no layout to send.
             if (wall != null && wall.ResendLayout()) return;
             Status("Resolution changed. If a display now shows only part of its picture, choose the wall layout again.", Look.Warn);
@@ -452,7 +451,7 @@ namespace Vwp19Control
         }
 
         // Send a list in order, stopping at the first failure.
-        public bool SendAll(System.Collections.Generic.IList<string> commands, Action<bool>? after = null)
+        public bool SendAll(IList<string> commands, Action<bool>? after = null)
         {
             // An empty list counts as success, but after is not called.
             if (commands.Count == 0) return true;
@@ -510,7 +509,7 @@ namespace Vwp19Control
             if (parts.Length != 2 ||
                 !int.TryParse(parts[0].Trim(), out w) ||
                 !int.TryParse(parts[1].Trim(), out h) ||
-                w < MaxOutputName || h < MaxOutputName) { w = 1920; h = 1080; }
+                w < 16 || h < 16) { w = 1920; h = 1080; }
             // An unchanged size saves nothing and raises no event. The first call always passes
             // this test, since both values start at 0.
             if (w == SourceWidth && h == SourceHeight) return;

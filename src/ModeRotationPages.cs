@@ -7,7 +7,7 @@ using Avalonia.Media;
 namespace Vwp19Control;
 
 /// <summary>Rotation Fixed: ready-made rotated layouts. Picking one sends
-/// SET VIDEOWALL_OUTPUT ROTATIONMODE n.</summary>
+/// SET ROT LAY n.</summary>
 public sealed class RotationFixedPage : Page
 {
     /// <summary>Catalogue captions in firmware order (command N is index N-1).</summary>

@@ -169,8 +169,8 @@ internal static class SelfCheck
 			check(sent >= 30, $"commands went out to the unit ({sent} lines)");
 			// The screenshot goes next to the result file, or into the working folder when no
 			// folder can be taken from the path.
-			var ghost = Path.GetDirectoryName(Path.GetFullPath(resultFile));
-			Save(form, Path.Combine(ghost ?? ".", "check-wall.png"));
+			var resultFolder = Path.GetDirectoryName(Path.GetFullPath(resultFile));
+			Save(form, Path.Combine(resultFolder ?? ".", "check-wall.png"));
 		}
 		catch (Exception e) { log.Add("FAIL  " + e); failures++; }
 		log.Add(failures == 0 ? "ALL CHECKS PASSED" : $"{failures} CHECK(S) FAILED");

@@ -23,13 +23,11 @@ public sealed class SystemPage : Page
 
     public SystemPage(MainForm app) : base(app, "System")
     {
-        var info = AddCard(new Card("Information"), 196);
-        // The local card is also named info and shadows the field, so the text block is reached
-        // through this.info.
-        this.info = info.Text("", 18, 48, Look.Body, Look.Text);
-        this.info.Width = 660;
-        this.info.LineHeight = 20;
-        this.info.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
+        var infoCard = AddCard(new Card("Information"), 196);
+        info = infoCard.Text("", 18, 48, Look.Body, Look.Text);
+        info.Width = 660;
+        info.LineHeight = 20;
+        info.TextWrapping = TextWrapping.Wrap;
 
         var net = AddCard(new Card("Network"), 226);
         // Both radios share GroupName "net", so checking one unchecks the other.
