@@ -372,8 +372,7 @@ namespace Vwp19Control
         // when there is none to send, asks the user to choose it again.
         public void AfterResolutionChange()
         {
-            WallPage wall = null;
-            foreach (var p in pages) if (p is WallPage page) wall = page;
+            WallPage wall = PageOf<WallPage>();
             // ResendLayout returns false when there is no layout to send.
             if (wall != null && wall.ResendLayout()) return;
             Status("Resolution changed. If a display now shows only part of its picture, choose the wall layout again.", Look.Warn);
