@@ -312,8 +312,13 @@ internal static class FullTest
             // The lambda captures the loop variable i. This works only because Do runs the action
             // before its first await, while i still holds this iteration's value. The same holds
             // for k in the picture settings sweep, and for p in the EDID sweep.
-            List<string> got = await Do(() => tiles[i].RaiseClick(), 200);
-            Same("layout tile " + l.Label, got, "SET WAL LAY " + l.Code);
+            // On a real unit each tile waits 3500 ms, so its windows, which follow once the unit has
+            // settled, are checked with it and none goes out during the next tile. On the mock the
+            // next click drops the held windows.
+            List<string> got = await Do(() => tiles[i].RaiseClick(), hw ? 3500 : 200);
+            List<string> want = new() { "SET WAL LAY " + l.Code };
+            if (hw) want.AddRange(WinLines(WindowEditor.Grid(Api.WallWindows, l.Cols, l.Rows, sw, sh), l.Cols * l.Rows));
+            Same("layout tile " + l.Label, got, want.ToArray());
             Check(tiles[i].Selected && wall.Editor.Canvas.GridCols == l.Cols && wall.Editor.Canvas.GridRows == l.Rows
                   && wall.Editor.Canvas.Windows.Length == l.Cols * l.Rows,
                   "  the tile is marked and Crop & position shows " + l.Cols + " x " + l.Rows);
