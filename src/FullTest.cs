@@ -134,12 +134,16 @@ internal static class FullTest
         return lines;
     }
 
-    static string[] ResThenWall(string res, int sw, int sh)
+    // A layout tile's lines: its layout, then the windows it shows once the unit has settled.
+    static string[] LayoutThenWindows(WallLayout l, int sw, int sh)
     {
-        List<string> lines = new() { res, "SET WAL LAY 3X3" };
-        lines.AddRange(WinLines(WindowEditor.Grid(9, 3, 3, sw, sh), 9));
+        List<string> lines = new() { "SET WAL LAY " + l.Code };
+        lines.AddRange(WinLines(WindowEditor.Grid(Api.WallWindows, l.Cols, l.Rows, sw, sh), l.Cols * l.Rows));
         return lines.ToArray();
     }
+
+    static string[] ResThenWall(string res, int sw, int sh)
+        => LayoutThenWindows(Api.WallLayouts[Api.FindWallLayout(3, 3)], sw, sh).Prepend(res).ToArray();
 
     // The dialog window that is not the main one and is on screen right now, if any.
     static Window? Dialog()
@@ -316,9 +320,7 @@ internal static class FullTest
             // settled, are checked with it and none goes out during the next tile. On the mock the
             // next click drops the held windows.
             List<string> got = await Do(() => tiles[i].RaiseClick(), hw ? 3500 : 200);
-            List<string> want = new() { "SET WAL LAY " + l.Code };
-            if (hw) want.AddRange(WinLines(WindowEditor.Grid(Api.WallWindows, l.Cols, l.Rows, sw, sh), l.Cols * l.Rows));
-            Same("layout tile " + l.Label, got, want.ToArray());
+            Same("layout tile " + l.Label, got, hw ? LayoutThenWindows(l, sw, sh) : new[] { "SET WAL LAY " + l.Code });
             Check(tiles[i].Selected && wall.Editor.Canvas.GridCols == l.Cols && wall.Editor.Canvas.GridRows == l.Rows
                   && wall.Editor.Canvas.Windows.Length == l.Cols * l.Rows,
                   "  the tile is marked and Crop & position shows " + l.Cols + " x " + l.Rows);
